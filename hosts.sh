@@ -13,8 +13,8 @@ pids=$!
 (cd stubs/TokenService && exec dotnet ../../.run/stub/TokenService.dll --urls ${TOKEN_SERVICE_URL%/}) > .run/stub.log &
 pids="$pids $!"
 for url in http://127.0.0.1:10000/ $TOKEN_SERVICE_URL; do
-    for i in $(seq 60); do curl -s -o /dev/null $url && break; sleep 1; done
-    curl -s -o /dev/null $url || { echo "$url does not answer"; exit 1; }
+    for i in $(seq 60); do curl -s -o /dev/null $url && continue 2; sleep 1; done
+    echo "$url does not answer"; exit 1
 done
 echo "Azurite on 127.0.0.1:10000, token service on $TOKEN_SERVICE_URL"
 if [ $# -gt 0 ]; then "$@"; else wait; fi
