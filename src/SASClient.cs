@@ -133,6 +133,8 @@ namespace Ixlavio.Global.BlobSASClient
 
             RegistryKey key = rk.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography", RegistryRights.ExecuteKey);
             string keyValue = (string)key.GetValue("MachineGuid");
+            key.Dispose();
+            rk.Dispose();
 
             return keyValue;
         }
