@@ -115,9 +115,8 @@ namespace Ixlavio.Global.BlobSASClient
                 // BlobUri.
                 JsonTextReader reader = new JsonTextReader(new StringReader(responseContent));
                 
-                JsonSerializer mySerializer = new JsonSerializer();
-                TokenResponse response = (TokenResponse)mySerializer.Deserialize(reader, typeof(TokenResponse));
-                return response; 
+                JsonSerializer serializer = new JsonSerializer();
+                return (TokenResponse)serializer.Deserialize(reader, typeof(TokenResponse));
             }).ConfigureAwait(false);
         }
 
