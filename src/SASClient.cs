@@ -53,8 +53,7 @@ namespace Ixlavio.Global.BlobSASClient
         {            
             GetSASAccess(blobName, out string uri, out DateTimeOffset validUntil);
             BlobClient blob = new BlobClient(new Uri(uri));
-            BinaryData stream = new BinaryData(buffer);
-            blob.Upload(stream);
+            blob.Upload(new BinaryData(buffer));
         }
 
         public void UploadData(string blobName, string file)
