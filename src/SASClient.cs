@@ -71,7 +71,7 @@ namespace Ixlavio.Global.BlobSASClient
             GetSASAccess(blobName, out string uri, out DateTimeOffset validUntil);
             BlobClient blob = new BlobClient(new Uri(uri));
             var download = blob.DownloadStreaming();
-            return (download.Value.Content);
+            return download.Value.Content;
         }
 
         /// <summary>
